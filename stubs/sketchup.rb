@@ -108,7 +108,7 @@ module UI
     end
   end
 
-  def self.menu(name = "Plugins")
+  def self.menu(name)
     (@menus ||= {})[name] ||= Menu.new
   end
 
