@@ -34,7 +34,7 @@ namespace System.Diagnostics.Eventing.Reader
         public EventLogReader(EventLogQuery query)
         {
             string root = Environment.GetEnvironmentVariable("SystemRoot") ?? @"C:\Windows";
-            string file = Path.Combine(Path.Combine(root, "System32", "winevt", "Logs"), query.Channel.Replace("/", "%4") + ".xml");
+            string file = Path.Combine(root, "System32", "winevt", "Logs", query.Channel.Replace("/", "%4") + ".xml");
             // A channel that doesn't exist throws, as on Windows.
             XmlDocument doc = new XmlDocument();
             doc.Load(file);

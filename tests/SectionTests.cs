@@ -6,8 +6,6 @@ using Xunit;
 // The sections about the computer, each through a run of the program on a machine made for it.
 public class SectionTests
 {
-    const string Policies = @"HKLM\Software\Policies\Microsoft\Windows\CurrentVersion\Internet Settings";
-
     [Fact]
     public void SystemShowsWindowsFromTheRegistryAndFlagsNoSync()
     {
@@ -50,7 +48,7 @@ public class SectionTests
     {
         using (Machine m = new Machine())
         {
-            m.Reg(Policies, "ProxyServer", "proxy.corp.example:8080");
+            m.Reg(@"HKLM\Software\Policies\Microsoft\Windows\CurrentVersion\Internet Settings", "ProxyServer", "proxy.corp.example:8080");
             m.Reg(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Internet Settings", "ProxyServer", "user.proxy.example:3128");
             m.Env["HTTPS_PROXY"] = "http://env.proxy.example:3128";
             m.Write("Windows/System32/netsh/winhttp.txt", "Current WinHTTP proxy settings:\r\n\r\n    Proxy Server(s) :  proxy.corp.example:8080\r\n");
@@ -85,9 +83,9 @@ public class SectionTests
                 "Действие:                             Блокировать\r\nOk.\r\n");
             string report = m.Run();
             Assert.Equal(2, Regex.Matches(report, "БЛОКУЄ:").Count);
-            Assert.Contains("    БЛОКУЄ: Block SU\n", report.Replace("\r", ""));
-            Assert.Contains("    БЛОКУЄ: Блок СУ\n", report.Replace("\r", ""));
-            Assert.Contains("! Брандмауер має вихідні правила, що блокують SketchUp: Block SU; Блок СУ\n", report.Replace("\r", ""));
+            Assert.Contains("    БЛОКУЄ: Block SU\n", report);
+            Assert.Contains("    БЛОКУЄ: Блок СУ\n", report);
+            Assert.Contains("! Брандмауер має вихідні правила, що блокують SketchUp: Block SU; Блок СУ\n", report);
         }
         using (Machine m = new Machine())
             Assert.Contains("Вихідних правил, що БЛОКУЮТЬ SketchUp, не знайдено.", m.Run());
