@@ -433,7 +433,7 @@ class SketchUpDiag
             HttpWebResponse r = wex.Response as HttpWebResponse;
             // Error statuses arrive as a WebException, and their response still has a Date header.
             // Only a failure with no response at all returns null.
-            return r == null ? null : ParseDate(r.Headers["Date"]);
+            using (r) return r == null ? null : ParseDate(r.Headers["Date"]);
         }
         catch { return null; }
     }
@@ -904,6 +904,9 @@ class SketchUpDiag
         "      @io.write(*a)\n" +
         "    end\n" +
         "\n" +
+        "    # puts/print на самому потоці ($stderr.puts) теж ідуть через write, тобто в лог\n" +
+        "    def puts(*a); write(a.empty? ? \"\\n\" : a.flatten.map { |x| x.to_s.end_with?(\"\\n\") ? x.to_s : \"#{x}\\n\" }.join); nil; end\n" +
+        "    def print(*a); write(a.join); nil; end\n" +
         "    def method_missing(n, *a, &b); @io.send(n, *a, &b); end\n" +
         "    def respond_to_missing?(n, inc = false); @io.respond_to?(n, inc); end\n" +
         "  end\n" +
@@ -1700,6 +1703,9 @@ class SketchUpDiag
         "        @io.write(*a)\n" +
         "      end\n" +
         "\n" +
+        "      # puts/print на самому потоці ($stderr.puts) теж ідуть через write, тобто в запис\n" +
+        "      def puts(*a); write(a.empty? ? \"\\n\" : a.flatten.map { |x| x.to_s.end_with?(\"\\n\") ? x.to_s : \"#{x}\\n\" }.join); nil; end\n" +
+        "      def print(*a); write(a.join); nil; end\n" +
         "      def method_missing(n, *a, &b); @io.send(n, *a, &b); end\n" +
         "      def respond_to_missing?(n, inc = false); @io.respond_to?(n, inc); end\n" +
         "    end\n" +
@@ -1988,6 +1994,8 @@ class SketchUpDiag
         catch (Exception ex)
         {
             L("Не вдалося записати зонд у Plugins: " + ex.Message);
+            // The shim may already be written; left alone it would redirect the streams at every start.
+            try { if (File.Exists(shimPath)) File.Delete(shimPath); } catch {}
             Problems.Add("Нема прав на запис у Plugins.");
             return;
         }

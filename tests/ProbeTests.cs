@@ -18,13 +18,16 @@ public class ProbeTests
         {
             string plugins = Install(m);
             File.WriteAllText(Path.Combine(plugins, "brokenplugin.rb"), "raise NameError, \"broken plugin\"\n");
+            File.WriteAllText(Path.Combine(plugins, "talkyplugin.rb"), "$stderr.puts 'plugin warns'\n$stdout.print \"plugin says\\n\"\n");
             string report = m.Run("y");
             Assert.Contains("\nREADY ", report);
             Assert.Contains("  stderr| Error Loading File " + plugins + "/brokenplugin.rb", report);
             Assert.Contains("  stderr| Error: #<NameError: broken plugin", report);
+            Assert.Contains("  stderr| plugin warns\n", report);
+            Assert.Contains("  stdout| plugin says\n", report);
             Assert.Contains("=== FULL REPORT ===", report);
             Assert.Contains("\nDONE ", report);
-            Assert.Equal(new[] { "brokenplugin.rb" }, Directory.GetFileSystemEntries(plugins).Select(Path.GetFileName));
+            Assert.Equal(new[] { "brokenplugin.rb", "talkyplugin.rb" }, Directory.GetFileSystemEntries(plugins).Select(Path.GetFileName).OrderBy(f => f));
             string summary = m.After("! Скопіювати в буфер не вдалося");
             Assert.Contains("SketchUp Diag (коротко)", summary);
             Assert.Contains("stderr| Error: #<NameError: broken plugin", summary);

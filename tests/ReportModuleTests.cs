@@ -53,6 +53,7 @@ public class ReportModuleTests
                 "callbacks['save'].call(nil, 'saved from the dialog')",
                 "callbacks['arm'].call(nil, nil)",
                 "$stderr.write(\"button handler failed\\n\")",
+                "$stderr.puts('second handler failed')",
                 "callbacks['refresh'].call(nil, nil)"));
             string page = Regex.Match(output, "HtmlDialog: (.*)").Groups[1].Value;
             Assert.Contains("Скопіювати коротко (для Telegram)", File.ReadAllText(page));
@@ -61,7 +62,7 @@ public class ReportModuleTests
             Assert.Equal("saved from the dialog", File.ReadAllText(saved));
             Assert.Contains("diagSaved(\"" + saved + "\")", output);
             Assert.Contains("diagArmed()", output);
-            Assert.Matches("diagRefresh\\(\"[^\\n]*зафіксовано 1 рядок\\(ів\\) stderr під час запису:\\\\n  button handler failed", output);
+            Assert.Matches("diagRefresh\\(\"[^\\n]*зафіксовано 2 рядок\\(ів\\) stderr під час запису:\\\\n  button handler failed\\\\n  second handler failed", output);
         }
     }
 }
