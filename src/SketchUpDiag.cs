@@ -397,14 +397,13 @@ class SketchUpDiag
             L("Час сервера отримати не вдалося (мережа?) — дрейф не заміряно.");
             return;
         }
-        DateTime? serverUtc = server; // Date: хедер — UTC (GMT)
-        _serverUtc = serverUtc;
+        _serverUtc = server; // Date: хедер — UTC (GMT)
 
         // A positive drift means the PC is ahead of the server. For example, PC 12:10:00 against
         // server 12:00:00 gives +600 s, which is over 300 and is reported as "10 хв".
-        TimeSpan drift = DateTime.UtcNow - serverUtc.Value;
+        TimeSpan drift = DateTime.UtcNow - server.Value;
         double drSec = drift.TotalSeconds;
-        L("Час сервера (UTC):    " + serverUtc.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+        L("Час сервера (UTC):    " + server.Value.ToString("yyyy-MM-dd HH:mm:ss"));
         L("Час комп'ютера (UTC): " + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
         L("ДРЕЙФ: " + drSec.ToString("+0;-0") + " с  (" + (drSec > 0 ? "комп'ютер спішить" : "комп'ютер відстає") + ")");
 
