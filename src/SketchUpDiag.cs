@@ -161,9 +161,9 @@ class SketchUpDiag
 
     static void SystemInfo()
     {
-        string osName = Reg1(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", "?");
-        string build = Reg1(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuild", "?");
-        string disp = Reg1(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DisplayVersion", "");
+        string osName = RegValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", "?");
+        string build = RegValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuild", "?");
+        string disp = RegValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DisplayVersion", "");
         L("Windows:   " + osName + " " + disp + " (build " + build + ")");
         L("Архітектура ОС: " + (Environment.Is64BitOperatingSystem ? "64-біт" : "32-біт"));
         L("Користувач: " + Environment.UserName + "  (адмін: " + IsAdmin() + ")");
@@ -593,7 +593,7 @@ class SketchUpDiag
             Problems.Add(label + " задає проксі/обмеження — діють корпоративні політики мережі.");
     }
 
-    static string Reg1(string key, string name, string dflt)
+    static string RegValue(string key, string name, string dflt)
     {
         object v = Microsoft.Win32.Registry.GetValue(key, name, null);
         return v == null ? dflt : v.ToString();
